@@ -12,9 +12,13 @@ namespace AlvaNex
     {
         MobileAppInfo mobileAppInfo = new MobileAppInfo();
 
+        // The backend's base address; the map and the banner are fetched from it.
+        public static string BackendUrl = "https://app-backend.example";
+
         public MainPage()
         {
             InitializeComponent();
+            webView.Source = BackendUrl + "/flood-warnings/map?IsMobileApp=true";
             GetMessage();
 
             // no navigation bar
@@ -50,7 +54,7 @@ namespace AlvaNex
         /// </summary>
         public async Task GetMessage()
         {
-            string url = "https://app-backend.example/values/GetMobileAppBanner";
+            string url = BackendUrl + "/values/GetMobileAppBanner";
 
             bool connectionOK = false;
 
