@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AlvaNex.Tests;
 
-// Starts the stand-in backend and phone as the README does, types into the phone and reads what both print.
+// Starts the stand-in backend and phone as the README does, types into the phone, reads what they print.
 public class PhoneTests : IDisposable
 {
     static readonly string Stubs = AppContext.BaseDirectory + "../../../../stubs/backend";
@@ -124,6 +124,6 @@ public class PhoneTests : IDisposable
         Type("resume");
         Expect(MapLoading);
         Type("go " + Backend + "/values/GetMobileAppBanner", "resume", "help");
-        Assert.DoesNotContain(MapLoading, Expect("commands:"));
+        Assert.Single(Expect("commands:"), line => line.StartsWith("loading"));
     }
 }
