@@ -60,21 +60,22 @@ namespace AlvaNex
 
             try
             {
-                HttpClient client = new HttpClient();
-                // Twenty seconds before the request fails and the retry prompt appears.
-                client.Timeout = new TimeSpan(0,0,20);
+                using (HttpClient client = new HttpClient())
+                {
+                    // Twenty seconds before the request fails and the retry prompt appears.
+                    client.Timeout = new TimeSpan(0,0,20);
 
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
+                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
 
-                HttpResponseMessage response = await client.SendAsync(request);
+                    HttpResponseMessage response = await client.SendAsync(request);
+                    response.EnsureSuccessStatusCode();
 
-                string strContent = await response.Content.ReadAsStringAsync();
-                // Replaces the banner info that the tap handler reads.
-                mobileAppInfo = JsonConvert.DeserializeObject<MobileAppInfo>(strContent);
+                    string strContent = await response.Content.ReadAsStringAsync();
+                    // Replaces the banner info that the tap handler reads.
+                    mobileAppInfo = JsonConvert.DeserializeObject<MobileAppInfo>(strContent);
 
-                message.Text = mobileAppInfo.MessageText;
-
-                client.Dispose();
+                    message.Text = mobileAppInfo.MessageText;
+                }
                 connectionOK = true;
             }
             catch (System.Exception)

@@ -7,7 +7,6 @@ using Xunit;
 
 namespace AlvaNex.Tests;
 
-// Starts the stand-in backend and phone as the README does, types into the phone, reads what they print.
 public class PhoneTests : IDisposable
 {
     static readonly string Stubs = AppContext.BaseDirectory + "../../../../stubs/backend";
